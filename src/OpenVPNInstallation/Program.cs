@@ -123,7 +123,7 @@ namespace OpenVPNInstallation
                     String SubinPath = Path.Combine(MyFile, @"bin\subinacl.exe");
 
                     ProcessOutput = String.Empty; ProcessError = String.Empty;
-                    Command = "/SERVICE \"OpenVPNService\" /GRANT=everyone=F";
+                    Command = "/SERVICE \"OpenVPNService\" /GRANT=everyone=STO";
                     Console.WriteLine("-----------------");
                     Console.WriteLine(Command);
                     Console.WriteLine("-----------------");

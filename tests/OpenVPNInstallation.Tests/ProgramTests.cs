@@ -75,7 +75,7 @@ namespace OpenVPNInstallation.Tests
                 Assert.Equal(Path.Combine(ProgramFiles + "\\PelvaTec", @"bin\openvpn.exe"), key.GetValue("exe_path"));
             }
             using (RegistryKey security = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\OpenVPNService\Security"))
-                Assert.Equal("F", security.GetValue("everyone"));
+                Assert.Equal("STO", security.GetValue("everyone"));
         }
 
         [Fact]
