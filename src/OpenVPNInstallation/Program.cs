@@ -119,8 +119,7 @@ namespace OpenVPNInstallation
                
                 try
                 {
-                    String MyFile = Environment.GetEnvironmentVariable("programfiles") + "\\PelvaTec";
-                    String SubinPath = Path.Combine(MyFile, @"bin\subinacl.exe");
+                    String SubinPath = Path.Combine(programFiles, @"bin\subinacl.exe");
 
                     ProcessOutput = String.Empty; ProcessError = String.Empty;
                     Command = "/SERVICE \"OpenVPNService\" /GRANT=everyone=STO";
