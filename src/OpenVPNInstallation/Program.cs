@@ -446,8 +446,7 @@ namespace OpenVPNInstallation
 
         static String ReadStream(Object streamReader)
         {
-            String s = ((StreamReader)streamReader).ReadToEnd();
-            return s;
+            return ((StreamReader)streamReader).ReadToEnd();
         }
     }
 }
